@@ -336,8 +336,9 @@ namespace TaskbarDock.AppIntegration
                   PinnedItems.ExesToNames   = ExesToNames;
                   PinnedItems.NamesToIDs    = NamesToIDs;
                   PinnedItems.NamesToLinks  = NamesToLinks;
+                  PinnedItems.IDsToNames    = IDsToNames;
 
-                  BinnedItems.PerformedSync = true;
+                  PinnedItems.PerformedSync = true;
 
 
                   #region  /\  BEGIN SUB-BLOCK  /\  *    *    *    *    *    *    *    *    *    *    *    *    *    *    *    *    *    *    
@@ -1041,6 +1042,7 @@ namespace TaskbarDock.AppIntegration
           // cannot queue a second sync.
           PerformSync();
           PinnedLinkWatcher.EnableRaisingEvents         = true;
+          ImplicitPinnedLinkWatcher.EnableRaisingEvents = true;
           BinnedItemWatcher.EnableRaisingEvents         = true;
 
           #region  /\  BEGIN SUB-SUB-BLOCK  /\  *    *    *    *    *    *    *    *    *    *    *    *    *    *    *    *    *    *    
@@ -1061,6 +1063,7 @@ namespace TaskbarDock.AppIntegration
           #endregion  /\  END SUB-SUB-BLOCK  /\  *    *    *    *    *    *    *    *    *    *    *    *    *    *    *    *    *    *    /
 
           PinnedLinkWatcher.EnableRaisingEvents         = false;
+          ImplicitPinnedLinkWatcher.EnableRaisingEvents = false;
           BinnedItemWatcher.EnableRaisingEvents         = false;
 
         #endregion  /\  END SUB-BLOCK  /\  *    *    *    *    *    *    *    *    *    *    *    *    *    *    *    *    *    *     //
