@@ -125,6 +125,12 @@ namespace TaskbarDock.AppIntegration
       if (WorkerThread != null) WorkerThread.Join();
       WorkerThread = null;
 
+      // The timers and the hidden form belong to this run, and Start makes new ones. Disposing
+      // them stops a pending delayed sync and frees the form's window handle.
+      if (DelayedSync       != null) DelayedSync.Dispose();
+      if (DelayedSync2      != null) DelayedSync2.Dispose();
+      if (DataServiceWorker != null) DataServiceWorker.Dispose();
+
       AutoUpdaterRunning = false;
 
     }
