@@ -70,8 +70,8 @@ namespace TaskbarDock.AppIntegration
       DataServiceWorker.Top             = -9000;
       DataServiceWorker.Width           = 1;
       DataServiceWorker.Height          = 1;
-      DataServiceWorker.HandleCreated  += (e,ao) => { DataServiceWorker.Visible = false; };
-      DataServiceWorker.Shown          += (e,ao) => { DataServiceWorker.Visible = false; };
+      DataServiceWorker.HandleCreated  += (sender, e) => { DataServiceWorker.Visible = false; };
+      DataServiceWorker.Shown          += (sender, e) => { DataServiceWorker.Visible = false; };
       // Setting Visible forces the handle to be created now. BeginInvoke in PerformSyncDelayed
       // needs a handle.
       DataServiceWorker.Visible         = true;
@@ -80,13 +80,13 @@ namespace TaskbarDock.AppIntegration
       // sync 250 ms after the last event.
       DelayedSync                       = new Timer();
       DelayedSync.Interval              = 250;
-      DelayedSync.Tick                 += (e,ao) => { DelayedSync.Stop(); PerformSync(); };
+      DelayedSync.Tick                 += (sender, e) => { DelayedSync.Stop(); PerformSync(); };
 
       // A second sync 2 seconds after the last event catches files that were still being written
       // when the first one ran.
       DelayedSync2                      = new Timer();
       DelayedSync2.Interval             = 2000;
-      DelayedSync2.Tick                += (e,ao) => { DelayedSync2.Stop(); PerformSync(); };
+      DelayedSync2.Tick                += (sender, e) => { DelayedSync2.Stop(); PerformSync(); };
 
       
 
