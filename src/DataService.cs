@@ -491,23 +491,23 @@ namespace TaskbarDock.AppIntegration
         return "";
 			  }
 
-              int EndImplicitID_Index       = preImplicitIndex + magicPreImplicitSequence.Length;
+              int ImplicitIDStart_Index     = preImplicitIndex + magicPreImplicitSequence.Length;
 
               // The ID runs from the end of the marker to the next pair of zero bytes. A match at
               // any offset, odd or even, ends the ID.
-              int ImplicitID_Index          = ByteIndexOf(taskbandFavorites,new byte[2],EndImplicitID_Index);
-              if (ImplicitID_Index < 0)
+              int ImplicitIDEnd_Index       = ByteIndexOf(taskbandFavorites,new byte[2],ImplicitIDStart_Index);
+              if (ImplicitIDEnd_Index < 0)
 			  {
         return "";
 			  }
               // The zero pair sits right at the marker's end, so the ID would be empty.
-              if (EndImplicitID_Index == ImplicitID_Index)
+              if (ImplicitIDStart_Index == ImplicitIDEnd_Index)
 			  {
         return "";
 			  }
               // A zero pair further than 512 bytes away, which is 256 UTF-16 characters, is
               // treated as no ID at all.
-              if (ImplicitID_Index - EndImplicitID_Index > 512) 
+              if (ImplicitIDEnd_Index - ImplicitIDStart_Index > 512) 
 			  {
         return "";
 			  }
@@ -515,11 +515,11 @@ namespace TaskbarDock.AppIntegration
               // If the zero pair starts at an odd offset, the length is rounded up to even so the
               // UTF-16 decode gets whole characters. The extra byte is a zero, so the last
               // character's high byte is kept.
-              int length = ImplicitID_Index - EndImplicitID_Index;  // should be in bytes
+              int length = ImplicitIDEnd_Index - ImplicitIDStart_Index;  // should be in bytes
               if (length % 2 == 1) length++;
 
               byte [] bytes = new byte[length];
-              for (int i=0; i < length; i++) bytes[i] = taskbandFavorites[EndImplicitID_Index + i];
+              for (int i=0; i < length; i++) bytes[i] = taskbandFavorites[ImplicitIDStart_Index + i];
               string str = Encoding.Unicode.GetString(bytes);
               return str;
             }
@@ -755,9 +755,8 @@ namespace TaskbarDock.AppIntegration
                   foreach (DirectoryInfo PinnedLinksFolder in validPinnedLinksFolders)
                   {
 
-                    string OriginalName = "";
-                    // Finds the pinned app's model ID by case-insensitive name match. The name is
-                    // misleading: the value is an ID, not a name.
+                    string PinnedModelID = "";
+                    // Finds the pinned app's model ID by case-insensitive name match.
                     foreach (KeyValuePair<string,string> entry in new Dictionary<string,string>(TaskbarDock.AppIntegration.DataService.PinnedItems.NamesToIDs))
                     {
                       if (entry.Key.ToLower() != PinnedLinksFolder.Name.ToLower())
@@ -765,7 +764,7 @@ namespace TaskbarDock.AppIntegration
 						  continue;
 					  }
 
-                      OriginalName = entry.Value;
+                      PinnedModelID = entry.Value;
                       break;
                     }
 
@@ -825,7 +824,7 @@ namespace TaskbarDock.AppIntegration
                             // A shortcut that launches the same model ID as the pinned app it is
                             // filed under is skipped, so the app does not appear inside its own
                             // bin.
-                            if (OriginalName != "" && link_data.TargetModelID.ToLower() == OriginalName.ToLower()) continue;
+                            if (PinnedModelID != "" && link_data.TargetModelID.ToLower() == PinnedModelID.ToLower()) continue;
 
 
                             // Names.Contains uses BinnedItemID.Equals, so duplicates are detected
