@@ -164,19 +164,16 @@ namespace TaskbarDock.AppIntegration
       {
         bool    bChanged   = false;
         List<string> Deleteables = new List<string>();
-        string val;
         string curval;
 
         foreach (string key in RegKey.GetValueNames())
         {
-          val = key;
-          if (KeyContents.ContainsKey(val)) continue;
-          Deleteables.Add(val);
+          if (KeyContents.ContainsKey(key)) continue;
+          Deleteables.Add(key);
         }
         foreach (string key in Deleteables)
         {
-          val = key;
-          RegKey.DeleteValue(val,false);
+          RegKey.DeleteValue(key,false);
           bChanged = true;
         }
 
@@ -440,8 +437,7 @@ namespace TaskbarDock.AppIntegration
               if (!(ImplicitIDCacheAttemptCount[PinnedLinkName] < 6)) return existingImplicitID;
             }
             
-            string result = "";
-            result = GetPinnedLinkImplicitID_Internal(PinnedLinkName);
+            string result = GetPinnedLinkImplicitID_Internal(PinnedLinkName);
             ImplicitIDCache[PinnedLinkName] = result;
             ImplicitIDCacheTimestamp[PinnedLinkName] = DateTime.Now;
             if (!ImplicitIDCacheAttemptCount.ContainsKey(PinnedLinkName)) ImplicitIDCacheAttemptCount[PinnedLinkName] = 0;
@@ -520,8 +516,7 @@ namespace TaskbarDock.AppIntegration
 
               byte [] bytes = new byte[length];
               for (int i=0; i < length; i++) bytes[i] = taskbandFavorites[ImplicitIDStart_Index + i];
-              string str = Encoding.Unicode.GetString(bytes);
-              return str;
+              return Encoding.Unicode.GetString(bytes);
             }
             catch (Exception ex) { TraceLog.WriteLine("Error getting Implicit ID for " + PinnedLinkName + ": " + ex.Message); }
             return "";
@@ -773,7 +768,7 @@ namespace TaskbarDock.AppIntegration
                     {
                       uint NLinks = 0;
                     
-                      foreach (FileInfo link in (new DirectoryInfo(PinnedLinksFolder.FullName).GetFiles("*.*")))
+                      foreach (FileInfo link in PinnedLinksFolder.GetFiles("*.*"))
                       {
                         if (!link.FullName.ToLower().EndsWith(".lnk") && !link.FullName.ToLower().EndsWith(".url") && !link.FullName.ToLower().EndsWith(".website"))
 						{
